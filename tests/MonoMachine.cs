@@ -17,8 +17,8 @@ namespace Tests
     /// </summary>
     public abstract class MonoMachine : IDisposable
     {
-        private static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "ftdi-tests-" + Guid.NewGuid().ToString("N"));
         protected static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string TempRoot = Path.Combine(Bin, "machine");
         protected readonly string Dir = Path.Combine(TempRoot, Guid.NewGuid().ToString("N"));
 
         static MonoMachine()
