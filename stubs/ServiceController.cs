@@ -63,7 +63,8 @@ namespace System.ServiceProcess
 		}
 
 		/// <summary>
-		/// Sends SIGTERM, on which mono-service calls OnStop, and returns once the process has gone.
+		/// Sends SIGTERM, on which mono-service calls OnStop, and returns once it has ended and let go
+		/// of its lock file.
 		/// </summary>
 		public void Stop()
 		{

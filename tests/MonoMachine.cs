@@ -12,13 +12,13 @@ namespace Tests
 {
     /// <summary>
     /// Gives each test its own temp and event-log folders, and an emptied registry: Mono reads
-    /// MONO_REGISTRY_PATH once a process, so that folder is one for the whole run. Child processes
-    /// inherit them, with stubs/ on PATH; services a test started are stopped after it.
+    /// MONO_REGISTRY_PATH once a process, so that folder is one for the whole run (a new one each run).
+    /// Child processes inherit them, with stubs/ on PATH; services a test started are stopped after it.
     /// </summary>
     public abstract class MonoMachine : IDisposable
     {
         protected static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string TempRoot = Path.Combine(Bin, "machine");
+        private static readonly string TempRoot = Path.Combine(Bin, "machine", Guid.NewGuid().ToString("N"));
         protected readonly string Dir = Path.Combine(TempRoot, Guid.NewGuid().ToString("N"));
 
         static MonoMachine()
@@ -77,8 +77,14 @@ namespace Tests
 
         protected static bool Alive(string lockFile)
         {
-            string stat = "/proc/" + (File.Exists(lockFile) ? File.ReadAllText(lockFile).Trim() : "0") + "/stat";
-            return File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z ");
+            try
+            {
+                return !File.ReadAllText("/proc/" + File.ReadAllText(lockFile).Trim() + "/stat").Contains(") Z ");
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         protected static bool WaitFor(Func<bool> condition)

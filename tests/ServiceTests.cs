@@ -16,9 +16,9 @@ namespace Tests
             Run("mono-service", "-l:" + Path.Combine(Dir, "service.lock") + " " + Path.Combine(Bin, "FTDILatencyAdjuster.exe"), out int exitCode);
 
             Assert.Equal(0, exitCode);
-            Assert.True(WaitFor(() => Log().Length == 2), "two event-log entries");
-            Assert.Equal(new object[] { 2, 2 }, new[] { Latency("CurrentControlSet", "VID_0403+PID_6001+A"), Latency("ControlSet002", "VID_0403+PID_6001+B") });
-            Assert.All(Log(), message => Assert.Equal("Latency for FTDI set to 2.", message));
+            // Mono writes a key to disk once the service closes it, past that device's log entry.
+            Assert.True(WaitFor(() => Equals(Latency("CurrentControlSet", "VID_0403+PID_6001+A"), 2) && Equals(Latency("ControlSet002", "VID_0403+PID_6001+B"), 2)));
+            Assert.Equal(new[] { "Latency for FTDI set to 2.", "Latency for FTDI set to 2." }, Log());
         }
 
         [Fact]
