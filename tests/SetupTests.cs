@@ -5,9 +5,11 @@ namespace Tests
 {
     public class SetupTests : MonoMachine
     {
+        private string Install => Path.Combine(Dir, "Program Files", "FTDILatencyAdjuster");
+
         private string Setup(out int exitCode)
         {
-            return Run("mono", Path.Combine(Bin, "Setup.exe") + " " + Path.Combine(Dir, "install"), out exitCode);
+            return Run("mono", Path.Combine(Bin, "Setup.exe") + " \"" + Install + "\"", out exitCode);
         }
 
         [Fact]
@@ -19,9 +21,9 @@ namespace Tests
 
             Assert.True(exitCode == 0, output);
             Assert.Contains("Service installed successfully", output);
-            Assert.True(File.Exists(Path.Combine(Dir, "install", "Setup.exe")));
-            Assert.True(File.Exists(Path.Combine(Dir, "install", "FTDILatencyAdjuster.exe")));
-            Assert.True(File.Exists(Path.Combine(Dir, "sc", "FTDILatencyAdjuster")));
+            Assert.True(File.Exists(Path.Combine(Install, "Setup.exe")));
+            Assert.True(File.Exists(Path.Combine(Install, "FTDILatencyAdjuster.exe")));
+            Assert.StartsWith("\"", File.ReadAllText(Path.Combine(Dir, "sc", "FTDILatencyAdjuster")));
             Assert.True(Alive(lockFile));
             string firstPid = File.ReadAllText(lockFile);
 

@@ -55,6 +55,7 @@ namespace Setup
 				try
 				{
 					sc.Stop();
+					sc.WaitForStatus(ServiceControllerStatus.Stopped);
 					return true;
 				}
 				catch (Exception ex)
@@ -125,10 +126,10 @@ namespace Setup
 					}
 					catch (IOException ex)
 					{
-						// Only a sharing violation, found by matching the English message text, is
+						// Only a sharing violation, found by its HResult (ERROR_SHARING_VIOLATION), is
 						// retried; it retries every 200 ms with no limit, and any other
 						// IOException is rethrown.
-						if (ex.Message.Contains("because it is being used by another process"))
+						if (ex.HResult == unchecked((int)0x80070020))
 						{
 							// For some reason doesn't get released even after process completes
 							Thread.Sleep(200);
@@ -158,9 +159,10 @@ namespace Setup
 				using (var p = new Process())
 				{
 					// sc.exe needs the space after each "key=". The service is created pointing at
-					// setupDir\FTDILatencyAdjuster.exe, the same name the copy step writes, set to
-					// start automatically and depending on LanmanWorkstation.
-					p.StartInfo = new ProcessStartInfo("sc.exe", string.Format("create {0} binPath= \"{1}\\{0}.exe\" start= auto type= own depend= LanmanWorkstation DisplayName= \"FTDI Latency Adjuster\"", "FTDILatencyAdjuster", setupDir));
+					// "setupDir\FTDILatencyAdjuster.exe", the same name the copy step writes, its quotes
+					// escaped so that they stay in the stored path, set to start automatically and
+					// depending on LanmanWorkstation.
+					p.StartInfo = new ProcessStartInfo("sc.exe", string.Format("create {0} binPath= \"\\\"{1}\\{0}.exe\\\"\" start= auto type= own depend= LanmanWorkstation DisplayName= \"FTDI Latency Adjuster\"", "FTDILatencyAdjuster", setupDir));
 					p.Start();
 					p.WaitForExit();
 
