@@ -118,7 +118,7 @@ namespace FTDILatencyAdjuster
                                                 // Equals compares the boxed value with a boxed int
                                                 // 2, so a missing value, a string "2" or any non-int
                                                 // type counts as a mismatch and gets rewritten.
-                                                if (!(Equals(result, 2)))
+                                                if (!Equals(result, 2))
                                                 {
                                                     // The key was opened read-only, so it is closed and
                                                     // reopened writable; only keys that need a change

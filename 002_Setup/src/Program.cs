@@ -21,7 +21,7 @@ namespace Setup
 				sc = new ServiceController("FTDILatencyAdjuster");
 				return sc.Status;
 			}
-			catch (InvalidOperationException _)
+			catch (InvalidOperationException)
 			{
 				return null;
 			}
