@@ -18,7 +18,7 @@ namespace Setup
 			ServiceController sc = null;
 			try
 			{
-				sc = new ServiceController("FTDILatencyAdjuster");
+				sc = new ServiceController(FTDILatencyAdjusterService.SERVICE_NAME);
 				return sc.Status;
 			}
 			catch (InvalidOperationException)
@@ -33,7 +33,7 @@ namespace Setup
 
 		private static bool StartService()
 		{
-			using (ServiceController sc = new ServiceController("FTDILatencyAdjuster"))
+			using (ServiceController sc = new ServiceController(FTDILatencyAdjusterService.SERVICE_NAME))
 			{
 				try
 				{
@@ -50,7 +50,7 @@ namespace Setup
 
 		private static bool StopService()
 		{
-			using (ServiceController sc = new ServiceController("FTDILatencyAdjuster"))
+			using (ServiceController sc = new ServiceController(FTDILatencyAdjusterService.SERVICE_NAME))
 			{
 				try
 				{
@@ -122,7 +122,7 @@ namespace Setup
 							Directory.CreateDirectory(setupDir);
 
 						File.Copy(thisSetupLocation, setupDir + "\\Setup.exe", true);
-						File.Copy(mainServiceLocation, string.Format("{0}\\{1}.exe", setupDir, "FTDILatencyAdjuster"), true);
+						File.Copy(mainServiceLocation, string.Format("{0}\\{1}.exe", setupDir, FTDILatencyAdjusterService.SERVICE_NAME), true);
 					}
 					catch (IOException ex)
 					{
@@ -162,7 +162,7 @@ namespace Setup
 					// "setupDir\FTDILatencyAdjuster.exe", the same name the copy step writes, its quotes
 					// escaped so that they stay in the stored path, set to start automatically and
 					// depending on LanmanWorkstation.
-					p.StartInfo = new ProcessStartInfo("sc.exe", string.Format("create {0} binPath= \"\\\"{1}\\{0}.exe\\\"\" start= auto type= own depend= LanmanWorkstation DisplayName= \"FTDI Latency Adjuster\"", "FTDILatencyAdjuster", setupDir));
+					p.StartInfo = new ProcessStartInfo("sc.exe", string.Format("create {0} binPath= \"\\\"{1}\\{0}.exe\\\"\" start= auto type= own depend= LanmanWorkstation DisplayName= \"FTDI Latency Adjuster\"", FTDILatencyAdjusterService.SERVICE_NAME, setupDir));
 					p.Start();
 					p.WaitForExit();
 
